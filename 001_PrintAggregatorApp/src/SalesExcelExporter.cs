@@ -110,7 +110,7 @@ public static class SalesExcelExporter
 
         // Auto-fit is clamped between 9 and 30; wide free-text columns get fixed widths and
         // wrapping instead.
-        ws.Columns(1, 13).AdjustToContents(9, 30);
+        ws.Columns(1, 13).AdjustToContents(9d, 30d);
         ws.Column(14).Width = 55;
         ws.Column(16).Width = 35;
         ws.Column(24).Width = 65;

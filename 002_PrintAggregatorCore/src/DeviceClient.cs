@@ -89,6 +89,64 @@ public sealed class DeviceSaleRow
     public string? NormalizedJson { get; set; }
 }
 
+/// <summary>
+/// A print job the device has claimed: where it prints, and the order it prints.
+/// </summary>
+public sealed class ClaimedPrintJob
+{
+    [JsonPropertyName("print_job_id")]
+    public string PrintJobId { get; set; } = string.Empty;
+
+    [JsonPropertyName("order_id")]
+    public string OrderId { get; set; } = string.Empty;
+
+    public ClaimedPrinter Printer { get; set; } = new();
+    public ClaimedRoute Route { get; set; } = new();
+
+    [JsonPropertyName("order_summary")]
+    public ClaimedOrderSummary OrderSummary { get; set; } = new();
+
+    /// <summary>
+    /// The normalized order, as PrintTemplateRenderer.Render takes it.
+    /// </summary>
+    public JsonElement Order { get; set; }
+}
+
+public sealed class ClaimedPrinter
+{
+    [JsonPropertyName("system_name")]
+    public string SystemName { get; set; } = string.Empty;
+
+    public string Name { get; set; } = string.Empty;
+}
+
+public sealed class ClaimedRoute
+{
+    public string Key { get; set; } = string.Empty;
+    public string Name { get; set; } = string.Empty;
+}
+
+/// <summary>
+/// The order's header fields as the device API sends them; ReceivedAt is text, parsed when
+/// rendering.
+/// </summary>
+public sealed class ClaimedOrderSummary
+{
+    public string Provider { get; set; } = string.Empty;
+
+    [JsonPropertyName("provider_order_id")]
+    public string ProviderOrderId { get; set; } = string.Empty;
+
+    [JsonPropertyName("order_number")]
+    public string? OrderNumber { get; set; }
+
+    [JsonPropertyName("order_type")]
+    public string? OrderType { get; set; }
+
+    [JsonPropertyName("received_at")]
+    public string ReceivedAt { get; set; } = string.Empty;
+}
+
 public static partial class PrintTemplateRenderer
 {
     public const string CloudWaitressNormalizedSample = """
