@@ -366,7 +366,7 @@ public static partial class PrintTemplateRenderer
             var price = ReadDecimal(item, "price");
             // Price prints as given, not multiplied by quantity, so the sample fries print "2 x
             // Fries  4.50 CAD".
-            lines.Add($"{quantity:0.##} x {name}" + (price.HasValue ? "  " + Money(price.Value) + " " + currency : string.Empty));
+            lines.Add($"{quantity.ToString("0.##", CultureInfo.InvariantCulture)} x {name}" + (price.HasValue ? "  " + Money(price.Value) + " " + currency : string.Empty));
             if (includeModifiers && TryResolve(item, "modifiers", out var modifiers) && modifiers.ValueKind == JsonValueKind.Array)
             {
                 foreach (var modifier in modifiers.EnumerateArray())

@@ -81,14 +81,15 @@ namespace PrintAggregator.Storage
                 {
                     File.AppendAllText(AgentPaths.OrderHistoryFile, json + System.Environment.NewLine);
                     _historyWritesSinceMaintenance++;
-                }
 
-                // Every 50th history write triggers a cleanup, which also re-reads settings so
-                // changes take effect without a restart.
-                if (_historyWritesSinceMaintenance >= 50)
-                {
-                    _historyWritesSinceMaintenance = 0;
-                    PerformMaintenance(AgentSettingsStore.Load());
+                    // Every 50th history write triggers a cleanup, which also re-reads settings so
+                    // changes take effect without a restart. The count is checked and reset under
+                    // the same lock as the write.
+                    if (_historyWritesSinceMaintenance >= 50)
+                    {
+                        _historyWritesSinceMaintenance = 0;
+                        PerformMaintenance(AgentSettingsStore.Load());
+                    }
                 }
             }
             catch
