@@ -22,8 +22,8 @@ namespace PrintAggregator.Storage
             // never becomes a job id; duplicates in the file collapse into one set entry.
             _completedJobs = File.Exists(AgentPaths.CompletedJobsFile)
                 ? File.ReadLines(AgentPaths.CompletedJobsFile)
-                    .Select(delegate (string line) { return line.Trim(); })
-                    .Where(delegate (string line) { return line.Length > 0; })
+                    .Select(line => line.Trim())
+                    .Where(line => line.Length > 0)
                     .ToHashSet(System.StringComparer.Ordinal)
                 : new HashSet<string>(System.StringComparer.Ordinal);
 
@@ -154,7 +154,6 @@ namespace PrintAggregator.Storage
             // day and at most 100 lines, never an empty history by configuration alone.
             var cutoff = System.DateTimeOffset.UtcNow.AddDays(-System.Math.Clamp(settings.LocalHistoryDays, 1, 365));
             var maxEntries = System.Math.Clamp(settings.MaxHistoryEntries, 100, 10000);
-            List<string> lines;
             // Held across read and rewrite so an append in between cannot be lost when the file is
             // replaced.
             lock (_gate)
@@ -162,8 +161,8 @@ namespace PrintAggregator.Storage
                 // The age filter runs before TakeLast, so the newest maxEntries surviving lines
                 // are kept; with 12000 recent lines and a limit of 10000, the oldest 2000 are
                 // dropped.
-                lines = File.ReadLines(AgentPaths.OrderHistoryFile)
-                    .Where(delegate (string line) { return IsRecentHistoryLine(line, cutoff); })
+                var lines = File.ReadLines(AgentPaths.OrderHistoryFile)
+                    .Where(line => IsRecentHistoryLine(line, cutoff))
                     .TakeLast(maxEntries)
                     .ToList();
 
