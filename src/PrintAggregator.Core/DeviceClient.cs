@@ -31,7 +31,7 @@ public sealed class DeviceSalesResponse
     [JsonPropertyName("next_offset")]
     public int? NextOffset { get; set; }
 
-    public System.Collections.Generic.List<DeviceSaleRow> Orders { get; set; } = new();
+    public List<DeviceSaleRow> Orders { get; set; } = new();
 }
 
 /// <summary>
@@ -268,8 +268,7 @@ public static partial class PrintTemplateRenderer
     public static string Preview(PrintTemplateOptions options, string? json = null)
     {
         // A blank json argument previews the built-in sample order.
-        JsonDocument doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? CloudWaitressNormalizedSample : json);
-        using (doc)
+        using (var doc = JsonDocument.Parse(string.IsNullOrWhiteSpace(json) ? CloudWaitressNormalizedSample : json))
         {
             // The summary is read from the JSON itself, with fixed fallbacks. The received time is
             // now, so the date shows the current time.
@@ -281,8 +280,7 @@ public static partial class PrintTemplateRenderer
                 OrderType = ReadString(doc.RootElement, "orderType") ?? "pickup",
                 ReceivedAt = DateTimeOffset.Now.ToString("O")
             };
-            var bytes = Render(doc.RootElement, summary, options);
-            return Encoding.UTF8.GetString(bytes);
+            return Encoding.UTF8.GetString(Render(doc.RootElement, summary, options));
         }
     }
 
